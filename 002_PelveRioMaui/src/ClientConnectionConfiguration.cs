@@ -50,6 +50,7 @@ public sealed class ClientConnectionConfiguration
                 ["ConnectionStrings:Global"] = global,
                 ["ConnectionStrings:Tenant"] = tenant,
             };
+            cfg.IsConfigured = true;
         }
         catch (Exception ex) when (
             ex is JsonException or ArgumentException or InvalidOperationException
