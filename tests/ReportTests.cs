@@ -39,6 +39,11 @@ public sealed class ReportTests(Databases db)
         Assert.Equal("2", Col(rows, 1, "qtysold"));
         Assert.Equal("4", Col(rows, 1, "onhand"));
         Assert.Equal("2", Col(rows, 1, "weeksexpgrv"));
+
+        var bare = Guid.NewGuid() + ".xlsx";
+        await StockAgeXlsxReport.ExportAsync(conn, [1], bare, default);
+        Assert.Equal(3, ReadSheet(bare, "StockAge").Count);
+        File.Delete(bare);
     }
 
     [Fact]

@@ -25,7 +25,7 @@ public static class RfidTagXlsxReport
 
         await using var reader = await cmd.ExecuteReaderAsync(ct);
 
-        Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
 
         using var wb = new XLWorkbook();
         var ws = wb.Worksheets.Add("RfidTags");

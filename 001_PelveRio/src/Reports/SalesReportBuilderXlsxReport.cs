@@ -30,7 +30,7 @@ public static class SalesReportBuilderXlsxReport
         if (request.BranchIds is not { Count: > 0 })
             throw new ArgumentException("Sales report requires BranchIds (at least one).");
 
-        Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
 
         var built = SalesReportBuilderSql.Build(tenantConn, request);
         await using var cmd = new NpgsqlCommand(built.Sql, tenantConn);

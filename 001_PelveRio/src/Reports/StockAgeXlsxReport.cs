@@ -219,9 +219,9 @@ ORDER BY
 
         await using var reader = await cmd.ExecuteReaderAsync(ct);
 
-        // GetDirectoryName is taken as non-null here; CreateDirectory does nothing if the folder
-        // already exists.
-        Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
+        // The full path always has a folder part, so a bare file name is written to the current
+        // directory; CreateDirectory does nothing if the folder already exists.
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
 
         using var wb = new XLWorkbook();
         var ws = wb.Worksheets.Add("StockAge");

@@ -31,7 +31,7 @@ public static class StockAsAtXlsxReport
     {
         // The folder is created before RequireAsAtDate runs, so it exists even when a missing date
         // stops the export with an ArgumentException.
-        Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
 
         var asAtDate = request.RequireAsAtDate();
         var branchIds = request.NormalizeBranchIds();

@@ -95,7 +95,7 @@ ORDER BY
 
         // Creates the output folder before the workbook is built, so SaveAs at the end has a
         // target directory.
-        Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
 
         // -------------------------
         // 2) Write Excel

@@ -22,7 +22,7 @@ public static class StockReportBuilderXlsxReport
 
     public static async Task ExportAsync(NpgsqlConnection tenantConn, StockReportBuilderJobParams request, string outputPath, CancellationToken ct)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
 
         StockReportBuilderSql.Built built = StockReportBuilderSql.Build(tenantConn, request);
 

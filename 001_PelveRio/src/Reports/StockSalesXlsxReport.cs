@@ -189,7 +189,7 @@ ORDER BY
         await using var reader = await cmd.ExecuteReaderAsync(ct);
 
         // This runs after the query has executed, so a failing query does not create the folder.
-        Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
 
         using var wb = new XLWorkbook();
         var ws = wb.Worksheets.Add("StockSales");
