@@ -62,7 +62,7 @@ public sealed class Databases : IDisposable
     {
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
         {
-            var path = Path.Combine(dir.FullName, "001_PelveRio", "db", file);
+            var path = Path.Combine(dir.FullName, "PelveRio", "db", file);
             if (File.Exists(path))
                 return path;
         }
