@@ -9,18 +9,6 @@
  * runs, and each operation wraps its work in SetBusy inside try/finally. The license key and
  * password entries are cleared after every operation and when the page disappears.
  */
-using Microsoft.Maui;
-using Microsoft.Maui.Animations;
-using Microsoft.Maui.Accessibility;
-using Microsoft.Maui.Controls;
-using Microsoft.Maui.ApplicationModel;
-using Microsoft.Maui.ApplicationModel.DataTransfer;
-using Microsoft.Maui.ApplicationModel.Communication;
-using Microsoft.Maui.Authentication;
-using Microsoft.Maui.Controls.PlatformConfiguration;
-using Microsoft.Maui.Controls.PlatformConfiguration.AndroidSpecific;
-using Microsoft.Maui.Controls.PlatformConfiguration.iOSSpecific;
-using Microsoft.Maui.Controls.PlatformConfiguration.TizenSpecific;
 using PelveRio.Data;
 using PelveRio.Runtime;
 using PelveRio.Tenancy;
@@ -269,7 +257,7 @@ public partial class SettingsPage : ContentPage
             // password has to be typed again.
             UsernameEntry.Text = string.Empty;
             ShowStatus($"Registration saved by {authResult.AuthorizedBy}. Restart the engine to check reports for all {_registrations.Count} registered companies.", StatusKind.Success);
-            Microsoft.Maui.Accessibility.SemanticScreenReader.Default.Announce("Company registration saved successfully.");
+            SemanticScreenReader.Default.Announce("Company registration saved successfully.");
         }
         catch (OperationCanceledException)
         {

@@ -11,7 +11,6 @@ using System.Text.Json;
 using BCrypt.Net;
 using Dapper;
 using Npgsql;
-using PelveRio;
 using System.Threading;
 using System.Threading.Tasks;
 

@@ -14,7 +14,6 @@ using System.IO;
 using System.Linq;
 using Dapper;
 using Npgsql;
-using PelveRio;
 using PelveRio.Data;
 using PelveRio.Jobs;
 using PelveRio.Reports;
