@@ -266,7 +266,7 @@ ORDER BY
                         cell.SetValue(l);
                         break;
                     case short sh:
-                        cell.SetValue((int)sh);
+                        cell.SetValue(sh);
                         break;
                     case decimal dec:
                         cell.SetValue(dec);
@@ -275,7 +275,7 @@ ORDER BY
                         cell.SetValue(db);
                         break;
                     case float fl:
-                        cell.SetValue((double)fl);
+                        cell.SetValue(fl);
                         break;
 
                     case bool b:

@@ -88,7 +88,7 @@ public static class StockAsAtXlsxReport
                         break;
 
                     case short sh:
-                        cell.SetValue((int)sh);
+                        cell.SetValue(sh);
                         break;
 
                     case decimal dec:
@@ -100,7 +100,7 @@ public static class StockAsAtXlsxReport
                         break;
 
                     case float fl:
-                        cell.SetValue((double)fl);
+                        cell.SetValue(fl);
                         break;
 
                     case bool b:
@@ -208,8 +208,8 @@ public static class StockAsAtXlsxReport
 
         for (var c = 0; c < reader.FieldCount; c++)
         {
-            ws.Cell(1, c + 1).SetValue(reader.GetName(c));
-            ws.Cell(1, c + 1).Style.Font.Bold = true;
+            ws.Cell(HeaderRow, c + 1).SetValue(reader.GetName(c));
+            ws.Cell(HeaderRow, c + 1).Style.Font.Bold = true;
         }
 
         ws.SheetView.FreezeRows(HeaderRow);

@@ -158,7 +158,7 @@ ORDER BY
         // executes below.
         await reader.CloseAsync();
 
-        wsMain.SheetView.FreezeRows(1);
+        wsMain.SheetView.FreezeRows(HeaderRow);
 
         // -------------------------
         // 3) Sheet 2: branch breakdown (correlated query per product)
@@ -226,7 +226,7 @@ ORDER BY
                 break;
         }
 
-        wsBranch.SheetView.FreezeRows(1);
+        wsBranch.SheetView.FreezeRows(HeaderRow);
 
         wb.SaveAs(outputPath);
     }

@@ -282,9 +282,7 @@ public static class StockReportBuilderSql
         bool hasSeasons = request.SeasonIds is { Count: > 0 };
         bool hasStyles = request.StyleIds is { Count: > 0 };
 
-        bool hasMinOnHand;
-        decimal minOnHand;
-        (hasMinOnHand, minOnHand) = request.NormalizeMinOnHand();
+        var (hasMinOnHand, minOnHand) = request.NormalizeMinOnHand();
         bool excludeZeroOnHand = request.ExcludeZeroOnHand;
 
         var sb = new System.Text.StringBuilder();

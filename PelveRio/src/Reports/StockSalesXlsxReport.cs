@@ -16,8 +16,8 @@ namespace PelveRio.Reports;
 public static class StockSalesXlsxReport
 {
     /// <summary>
-    /// Row 1 holds the bold headers and is the row frozen by FreezeRows(1); data rows start
-    /// directly beneath it.
+    /// Row 1 holds the bold headers and is the row frozen by FreezeRows(HeaderRow); data rows
+    /// start directly beneath it.
     /// </summary>
     private const int HeaderRow = 1;
     private const int FirstDataRow = 2;
@@ -207,7 +207,7 @@ ORDER BY
             ws.Cell(HeaderRow, c + 1).Style.Font.Bold = true;
         }
         // Keeps the header row visible while scrolling.
-        ws.SheetView.FreezeRows(1);
+        ws.SheetView.FreezeRows(HeaderRow);
 
         // Running totals of the seven measures, built row by row for the Totals sheet rather than
         // by a second query.
