@@ -59,7 +59,7 @@ ORDER BY
         // Only one of two fixed column lists reaches the main SQL text. For example, Type "
         // SupplierRef " trims and matches case-insensitively, giving "p.supp_ref, p.description".
         // A null Type falls back to "quantity", which gives "p.description".
-        string groupColumn =
+        string orderBy =
             (request.Type ?? "quantity").Trim().Equals("supplierRef", StringComparison.OrdinalIgnoreCase)
                 ? "p.supp_ref, p.description"
                 : "p.description";
@@ -75,7 +75,7 @@ ORDER BY
         // -------------------------
         // 1) MAIN report query
         // -------------------------
-        await using var cmd = new NpgsqlCommand(StockDetailSql.BuildMainSql(groupColumn), tenantConn);
+        await using var cmd = new NpgsqlCommand(StockDetailSql.BuildMainSql(orderBy), tenantConn);
 
         cmd.Parameters.AddWithValue("has_branch_filter", NpgsqlDbType.Boolean, hasBranchFilter);
         cmd.Parameters.AddWithValue("has_brand_filter", NpgsqlDbType.Boolean, hasBrandFilter);
@@ -197,14 +197,14 @@ ORDER BY
 
             // Runs one round trip per product. A product with no matching stock rows adds nothing
             // to the sheet.
-            await using var r2 = await cmdBranch.ExecuteReaderAsync(ct);
-            while (await r2.ReadAsync(ct))
+            await using var branchReader = await cmdBranch.ExecuteReaderAsync(ct);
+            while (await branchReader.ReadAsync(ct))
             {
                 if (branchRow > ExcelMaxRows) break;
 
-                long branchId = r2.GetFieldValue<long>(r2.GetOrdinal("BranchId"));
-                string branchName = r2.GetFieldValue<string?>(r2.GetOrdinal("Branch")) ?? "";
-                decimal onHand = GetDecimal(r2, "OnHand");
+                long branchId = branchReader.GetFieldValue<long>(branchReader.GetOrdinal("BranchId"));
+                string branchName = branchReader.GetFieldValue<string?>(branchReader.GetOrdinal("Branch")) ?? "";
+                decimal onHand = GetDecimal(branchReader, "OnHand");
 
                 wsBranch.Cell(branchRow, 1).SetValue(p.ProductId);
                 wsBranch.Cell(branchRow, 2).SetValue(p.Ean);
@@ -218,7 +218,7 @@ ORDER BY
             }
 
             // close reader before the next product's query
-            await r2.CloseAsync();
+            await branchReader.CloseAsync();
 
             // The inner break only leaves the current product's rows. This check stops the
             // remaining products from running their queries.

@@ -124,7 +124,7 @@ public static class StockReportBuilderSql
             selectParts.Add(selectExpr);
         }
 
-        bool ean = selectedFields.Contains(Field.Ean);
+        bool eanSelected = selectedFields.Contains(Field.Ean);
         bool supplierSelected = selectedFields.Contains(Field.Supplier);
         // Records whether the supplier column was already placed next to Style, so the fallback
         // after the loop does not add it again at the end.
@@ -247,7 +247,7 @@ public static class StockReportBuilderSql
             AddOutput("supplier", "sup.company AS Supplier", "sup.company", "sup.company");
 
         // EAN level expansion
-        if (ean)
+        if (eanSelected)
         {
             needProduct = true;
             AddOutput("description", "p.description AS Description", "p.description", null);

@@ -284,35 +284,35 @@ ORDER BY
         ws.Columns(27, 28).Style.NumberFormat.Format = "#,##0.00";
 
         // Totals sheet
-        var ps = wb.Worksheets.Add("Totals");
-        ps.Cell(1, 1).SetValue("FromDate").Style.Font.SetBold();
-        ps.Cell(1, 2).SetValue(fromDate.ToString("yyyy-MM-dd"));
-        ps.Cell(2, 1).SetValue("ToDate").Style.Font.SetBold();
+        var totalsSheet = wb.Worksheets.Add("Totals");
+        totalsSheet.Cell(1, 1).SetValue("FromDate").Style.Font.SetBold();
+        totalsSheet.Cell(1, 2).SetValue(fromDate.ToString("yyyy-MM-dd"));
+        totalsSheet.Cell(2, 1).SetValue("ToDate").Style.Font.SetBold();
         // Shows the inclusive end date, not the exclusive bound the query used.
-        ps.Cell(2, 2).SetValue(toDateInclusive.ToString("yyyy-MM-dd"));
-        ps.Cell(3, 1).SetValue("BranchIds").Style.Font.SetBold();
+        totalsSheet.Cell(2, 2).SetValue(toDateInclusive.ToString("yyyy-MM-dd"));
+        totalsSheet.Cell(3, 1).SetValue("BranchIds").Style.Font.SetBold();
         // An empty array is shown as "(all)", matching the SQL rule that an empty filter passes
         // every row; ids 3 and 7 show as "3,7".
-        ps.Cell(3, 2).SetValue(branchIds.Length == 0 ? "(all)" : string.Join(",", branchIds));
-        ps.Cell(4, 1).SetValue("BrandIds").Style.Font.SetBold();
-        ps.Cell(4, 2).SetValue(brandIds.Length == 0 ? "(all)" : string.Join(",", brandIds));
+        totalsSheet.Cell(3, 2).SetValue(branchIds.Length == 0 ? "(all)" : string.Join(",", branchIds));
+        totalsSheet.Cell(4, 1).SetValue("BrandIds").Style.Font.SetBold();
+        totalsSheet.Cell(4, 2).SetValue(brandIds.Length == 0 ? "(all)" : string.Join(",", brandIds));
 
-        ps.Cell(6, 1).SetValue("OnHand").Style.Font.SetBold();
-        ps.Cell(6, 2).SetValue(tOnHand);
-        ps.Cell(7, 1).SetValue("QtySold").Style.Font.SetBold();
-        ps.Cell(7, 2).SetValue(tQtySold);
-        ps.Cell(8, 1).SetValue("TotalBt").Style.Font.SetBold();
-        ps.Cell(8, 2).SetValue(tTotalBt);
-        ps.Cell(9, 1).SetValue("Vat").Style.Font.SetBold();
-        ps.Cell(9, 2).SetValue(tVat);
-        ps.Cell(10, 1).SetValue("TotalAt").Style.Font.SetBold();
-        ps.Cell(10, 2).SetValue(tTotalAt);
-        ps.Cell(11, 1).SetValue("Discount").Style.Font.SetBold();
-        ps.Cell(11, 2).SetValue(tDiscount);
-        ps.Cell(12, 1).SetValue("Profit").Style.Font.SetBold();
-        ps.Cell(12, 2).SetValue(tProfit);
+        totalsSheet.Cell(6, 1).SetValue("OnHand").Style.Font.SetBold();
+        totalsSheet.Cell(6, 2).SetValue(tOnHand);
+        totalsSheet.Cell(7, 1).SetValue("QtySold").Style.Font.SetBold();
+        totalsSheet.Cell(7, 2).SetValue(tQtySold);
+        totalsSheet.Cell(8, 1).SetValue("TotalBt").Style.Font.SetBold();
+        totalsSheet.Cell(8, 2).SetValue(tTotalBt);
+        totalsSheet.Cell(9, 1).SetValue("Vat").Style.Font.SetBold();
+        totalsSheet.Cell(9, 2).SetValue(tVat);
+        totalsSheet.Cell(10, 1).SetValue("TotalAt").Style.Font.SetBold();
+        totalsSheet.Cell(10, 2).SetValue(tTotalAt);
+        totalsSheet.Cell(11, 1).SetValue("Discount").Style.Font.SetBold();
+        totalsSheet.Cell(11, 2).SetValue(tDiscount);
+        totalsSheet.Cell(12, 1).SetValue("Profit").Style.Font.SetBold();
+        totalsSheet.Cell(12, 2).SetValue(tProfit);
         // Formats only the value cells B6:B12, not the labels or the filter block.
-        ps.Range(6, 2, 12, 2).Style.NumberFormat.Format = "#,##0.00";
+        totalsSheet.Range(6, 2, 12, 2).Style.NumberFormat.Format = "#,##0.00";
 
         // Nothing is written to outputPath until both sheets are complete.
         wb.SaveAs(outputPath);

@@ -81,8 +81,8 @@ public sealed class ReportingEngineRunner
 
         var globalDb = new GlobalDb(_options.GlobalConnectionString);
 
-        // 1) Validate every configured license before touching any tenant database.
-        //    This prevents a partially configured worker from claiming jobs.
+        // Validate every configured license before touching any tenant database.
+        // This prevents a partially configured worker from claiming jobs.
         var registrations = new List<RegisteredCompany>();
 
         foreach (var configuredRegistration in companyRegistrations)
@@ -262,13 +262,13 @@ public sealed class ReportingEngineRunner
                     // For example, 4|shop4|2|Main Street|1. The callback fires only when the key
                     // differs from the last one published. That last key is shared by all
                     // companies, so alternating jobs from two companies publish on every switch.
-                    var revision =
+                    var identityKey =
                         $"{company.Id}|{tenantDatabase}|{registration.BranchId}|{terminalIdentity.BranchName}|{terminalIdentity.TerminalNo}";
 
-                    if (!string.Equals(revision, _lastPublishedIdentityKey, StringComparison.Ordinal))
+                    if (!string.Equals(identityKey, _lastPublishedIdentityKey, StringComparison.Ordinal))
                     {
                         onIdentityResolved?.Invoke(terminalIdentity);
-                        _lastPublishedIdentityKey = revision;
+                        _lastPublishedIdentityKey = identityKey;
                     }
 
                     // Returns the path of the written file, which is stored with the completed
